@@ -58,10 +58,12 @@ namespace MelneRa
             // Cleared so a rerun reports only its own results.
             Results.Clear();
             int steps = 0;
-            steps += 2;   // 系统 + 64位
-            steps += 3;   // 网络
-            steps += 5;   // 运行库
-            steps += 2;   // 教育版
+            steps += 4;   // 系统：版本 + 64位 + 权限 + UAC
+            steps += 3;   // 运行库
+            if (TestMain) steps += DoLaunch ? 8 : 7;   // 正式版：定位/主程序/签名/清单/目录/哈希/试运行
+            if (TestEdu) steps += DoLaunch ? 9 : 8;    // 教育版：另加免确认启动器
+            steps += DoBlock ? 4 : 3;   // 屏幕广播：钩子 + BlockInput(+实测) + 注册表
+            steps += 2;   // 广播：网络 + 防火墙
             // totalSteps must be set before the first Step call, since Step divides by it.
             totalSteps = steps;
             stepIndex = 0;
@@ -71,10 +73,13 @@ namespace MelneRa
             Main = new EditionInfo("TorraTo 正式版", "TorraTo.exe", isEdu:false);
             Edu  = new EditionInfo("TorraTo 教育版", "WYapp教育版.exe", isEdu:true);
 
-            TestSystemCompat();
-            TestNetwork();
+            // Each group's rows stay together: TestNetwork and TestBroadcast both write 广播.
+            TestSystem();
             TestDlls();
-            TestEduCore();
+            if (TestMain) TestEdition(Main);
+            if (TestEdu) TestEdition(Edu);
+            TestHotkeys();
+            TestNetwork();
             TestBroadcast();
         }
 
@@ -316,8 +321,9 @@ namespace MelneRa
                     using (Ping p = new Ping())
                     {
                         // The external ping only adds text, and its result never changes the LAN
-                        // status.
-                        PingReply r = p.Send("114.114.114.114", 3000);
+                        // status. TORRATO_PING_HOST overrides the address.
+                        string host = Environment.GetEnvironmentVariable("TORRATO_PING_HOST");
+                        PingReply r = p.Send(string.IsNullOrEmpty(host) ? "114.114.114.114" : host, 3000);
                         if (r != null && r.Status == IPStatus.Success) extra = "外网正常（延迟 " + r.RoundtripTime + "ms）。";
                         else extra = "外网不可达（不影响局域网广播）。";
                     }
@@ -477,7 +483,7 @@ namespace MelneRa
         }
 
         // ---------- 安装定位：注册表扫描（不依赖固定盘符/目录，适用于全盘符扫描） ----------
-        static string LocateInstall(string exeName)
+        internal static string LocateInstall(string exeName)
         {
             // Candidates are tried in insertion order and the first hit wins. The order is
             // uninstall entries (per-user, then 64-bit and 32-bit machine views), then the
@@ -716,13 +722,7 @@ namespace MelneRa
         {
             string installDir = ed.InstallDir;
             Step(g + "：检查免确认启动器…");
-            string mainExe = Path.Combine(installDir, "TorraTo.exe");
-            string launcher = Path.Combine(installDir, "TorraToLauncher.exe");
-            // TorraTo.exe in the education folder is preferred as the launcher and TorraToLauncher.exe
-            // is the fallback. null means the install has no launcher.
-            string useExe = null;
-            if (File.Exists(mainExe)) useExe = mainExe;
-            else if (File.Exists(launcher)) useExe = launcher;
+            string useExe = PickLauncher(installDir);
 
             string mainBin = Path.Combine(installDir, ed.ExeName);
             string level = null;
@@ -803,8 +803,20 @@ namespace MelneRa
             }
         }
 
+        // 教育版的免确认启动器（检测与修复共用）
+        internal static string PickLauncher(string installDir)
+        {
+            string mainExe = Path.Combine(installDir, "TorraTo.exe");
+            string launcher = Path.Combine(installDir, "TorraToLauncher.exe");
+            // TorraTo.exe in the education folder is preferred as the launcher and TorraToLauncher.exe
+            // is the fallback. null means the install has no launcher.
+            if (File.Exists(mainExe)) return mainExe;
+            if (File.Exists(launcher)) return launcher;
+            return null;
+        }
+
         // 检测教育版快捷方式是否存在（Desktop/StartMenu/公用/个人）
-        static List<string> GetEduShortcutPaths()
+        internal static List<string> GetEduShortcutPaths()
         {
             var list = new List<string>();
             string n = "WYapp教育版.lnk";
@@ -828,7 +840,7 @@ namespace MelneRa
             return list;
         }
 
-        static string ResolveShortcutTarget(string lnkPath)
+        internal static string ResolveShortcutTarget(string lnkPath)
         {
             try
             {

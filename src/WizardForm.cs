@@ -313,7 +313,9 @@ namespace MelneRa
             chkEdu.Checked = true;
             host.Controls.Add(chkEdu);
 
-            chkAll.CheckedChanged += delegate { chkMain.Checked = chkEdu.Checked = chkAll.Checked; };
+            // Only a change that disagrees with the two editions is passed down; otherwise ticking
+            // 全选 would be undone by the edition handlers while they are being set one by one.
+            chkAll.CheckedChanged += delegate { if (chkAll.Checked != (chkMain.Checked && chkEdu.Checked)) chkMain.Checked = chkEdu.Checked = chkAll.Checked; };
             chkMain.CheckedChanged += delegate { chkAll.Checked = chkMain.Checked && chkEdu.Checked; };
             chkEdu.CheckedChanged += delegate { chkAll.Checked = chkMain.Checked && chkEdu.Checked; };
 
@@ -404,7 +406,7 @@ namespace MelneRa
 
         static string LocateVia(string exeName)
         {
-            return LocateHelper.Find(exeName);
+            return Engine.LocateInstall(exeName);
         }
 
         void BuildProgress()
