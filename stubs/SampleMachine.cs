@@ -46,7 +46,6 @@ static class SampleMachine
     static string Install(string programs, string name)
     {
         string dir = Path.Combine(programs, name);
-        if (Directory.Exists(dir)) Directory.Delete(dir, true);
         Directory.CreateDirectory(Path.Combine(dir, "_internal"));
         File.WriteAllText(Path.Combine(dir, "_internal", "python312.dll"), "替身文件 python312.dll（" + name + "）");
         File.WriteAllText(Path.Combine(dir, "_internal", "Qt6Core.dll"), "替身文件 Qt6Core.dll（" + name + "）");
