@@ -61,6 +61,7 @@ namespace MelneRa
             };
             bClose.Click += delegate { Close(); };
             this.AcceptButton = bStart;
+            this.ActiveControl = bStart;
         }
 
         void DoRepair()

@@ -27,6 +27,7 @@ namespace MelneRa
                 case TStatus.Pass: c = Color.FromArgb(30, 142, 62); break;
                 default: c = Color.FromArgb(90, 90, 90); break;
             }
+            if ((e.State & DrawItemState.Selected) != 0) c = SystemColors.HighlightText;
             TextRenderer.DrawText(e.Graphics, Engine.StatusCn(r.Status) + "  " + r.Name, e.Font, e.Bounds, c,
                 TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
             e.DrawFocusRectangle();
