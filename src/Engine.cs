@@ -358,8 +358,7 @@ namespace MelneRa
                 }
                 else
                 {
-                    string json = File.ReadAllText(mf, Encoding.UTF8);
-                    Emit(new TestResult("能否正常使用", "文件完整性", TStatus.Pass, "完整性清单存在，文件结构正常。"));
+                    VerifyCritical("能否正常使用", Edu.InstallDir, mf);
                 }
             }
             catch (Exception ex) { Emit(Fail("能否正常使用", "文件完整性", ex)); }
@@ -887,7 +886,7 @@ namespace MelneRa
         void LaunchTest(string g, string exePath)
         {
             Step(g + "：试运行（请在 UAC 弹窗点“是”）…");
-            Process proc = null;
+            Process proc = null, found = null;
             try
             {
                 // 记录启动前已有的同名进程，区分"残留旧实例"与"本次新启动"。
@@ -895,7 +894,7 @@ namespace MelneRa
                 // PIDs present before the launch count as old instances. A process counts as
                 // started by this test only if its PID is not in this set.
                 var before = new HashSet<int>();
-                try { foreach (var prev in Process.GetProcessesByName(procName)) before.Add(prev.Id); } catch { }
+                try { foreach (var prev in Process.GetProcessesByName(procName)) { before.Add(prev.Id); prev.Dispose(); } } catch { }
                 // The app allows only one instance, so any running copy would make a new launch
                 // refuse. The test is skipped with Warn instead of being reported as a launch
                 // failure.
@@ -920,10 +919,9 @@ namespace MelneRa
                 }
 
                 // 等一下，寻找"本次新启动"的进程（按 进程名 + 启动前 PID 集合 匹配）
-                Process found = null;
                 // The new process is found by polling its name every 300 ms for up to 10 s. The
                 // object Process.Start returns with UseShellExecute may be null, so it is not
-                // relied on.
+                // relied on. Every Process object of a lookup except the one kept is disposed.
                 DateTime end = DateTime.Now.AddSeconds(10);
                 while (DateTime.Now < end && found == null)
                 {
@@ -932,7 +930,7 @@ namespace MelneRa
                     {
                         foreach (var cand in Process.GetProcessesByName(procName))
                         {
-                            if (!before.Contains(cand.Id)) { found = cand; break; }
+                            if (found == null && !before.Contains(cand.Id)) found = cand; else cand.Dispose();
                         }
                     }
                     catch { }
@@ -967,7 +965,7 @@ namespace MelneRa
                     try { found.Kill(); found.WaitForExit(3000); killed = found.HasExited; } catch { }
                     if (!killed)
                     {
-                        try { Process.Start(new ProcessStartInfo { FileName = "taskkill.exe", Arguments = "/PID " + found.Id + " /F /T", CreateNoWindow = true, UseShellExecute = false }).WaitForExit(5000); } catch { }
+                        try { using (Process tk = Process.Start(new ProcessStartInfo { FileName = "taskkill.exe", Arguments = "/PID " + found.Id + " /F /T", CreateNoWindow = true, UseShellExecute = false })) tk.WaitForExit(5000); } catch { }
                     }
                     // If the final state cannot be read, the process is taken as closed.
                     try { found.Refresh(); killed = found.HasExited; } catch { killed = true; }
@@ -982,7 +980,11 @@ namespace MelneRa
                 }
             }
             catch (Exception ex) { Emit(Fail(g, "试运行", ex)); }
-            finally { if (proc != null) { try { proc.Dispose(); } catch { } } }
+            finally
+            {
+                if (proc != null) { try { proc.Dispose(); } catch { } }
+                if (found != null) { try { found.Dispose(); } catch { } }
+            }
         }
 
         // ============================================================
@@ -1157,6 +1159,9 @@ namespace MelneRa
                         // The hook is removed before returning, so the probe never leaves a global
                         // hook behind.
                         Native.UnhookWindowsHookEx(h);
+                        // The delegate must outlive the hook, or the GC may collect it while
+                        // callbacks can still arrive.
+                        GC.KeepAlive(proc);
                         res.Callback = res.Hits > 0;
                     }
                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Threading;
@@ -192,19 +193,35 @@ namespace MelneRa
         }
 
         /// <summary>
-        /// Clear only detaches the old page's controls and does not dispose them. The fields still
-        /// point to the last-built controls, so StartTests and RenderResults can read or write them
-        /// after their page is gone.
+        /// The old page's controls are detached and disposed, together with the fonts set on them.
+        /// The fields still point to the last-built controls, whose values stay readable, so
+        /// StartTests and RenderResults can read or write them after their page is gone.
         /// </summary>
         void GotoPage(int p)
         {
             page = p;
+            var old = new Control[host.Controls.Count];
+            host.Controls.CopyTo(old, 0);
+            var fonts = new List<Font>();
+            CollectFonts(host, fonts);
             host.Controls.Clear();
+            foreach (Control c in old) c.Dispose();
+            foreach (Font f in fonts) f.Dispose();
             if (p == 0) BuildWelcome();
             else if (p == 1) BuildSelect();
             else if (p == 2) BuildProgress();
             else BuildResult();
             UpdateButtons();
+        }
+
+        // 收集各控件自己设置的字体（与父控件相同的是继承来的，不收）
+        static void CollectFonts(Control parent, List<Font> fonts)
+        {
+            foreach (Control c in parent.Controls)
+            {
+                if (!ReferenceEquals(c.Font, parent.Font)) fonts.Add(c.Font);
+                CollectFonts(c, fonts);
+            }
         }
 
         void UpdateButtons()
