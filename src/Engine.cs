@@ -1122,14 +1122,13 @@ namespace MelneRa
                 try
                 {
                     IntPtr hMod = Native.GetModuleHandle(null);
-                    Native.KbProc probeProc = delegate(int nCode, IntPtr w, IntPtr l)
+                    Native.KbProc proc = delegate(int nCode, IntPtr w, IntPtr l)
                     {
                         // Only nCode 0 counts as a real keyboard event. Every call is still passed
                         // on, so other hooks on the machine keep working.
                         if (nCode == 0) res.Hits++;
                         return Native.CallNextHookEx(IntPtr.Zero, nCode, w, l);
                     };
-                    var proc = probeProc;
                     IntPtr h = Native.SetWindowsHookEx(Native.WH_KEYBOARD_LL, proc, hMod, 0);
                     // The error is read right after SetWindowsHookEx, before another call can
                     // overwrite the thread's last error. It is shown for both failure outcomes.
@@ -1190,8 +1189,7 @@ namespace MelneRa
             byte[] data = File.ReadAllBytes(exePath);
             // The embedded manifest may be stored as UTF-16 or UTF-8, so the whole file is decoded
             // both ways and each text is searched in turn.
-            string uni = Encoding.Unicode.GetString(data);
-            string[] hay = new string[] { uni, Encoding.UTF8.GetString(data) };
+            string[] hay = new string[] { Encoding.Unicode.GetString(data), Encoding.UTF8.GetString(data) };
             foreach (string s in hay)
             {
                 int idx = s.IndexOf("requestedExecutionLevel", StringComparison.OrdinalIgnoreCase);
