@@ -408,22 +408,12 @@ namespace MelneRa
             try
             {
                 // 轻量探测，不实例化引擎
-                string p = EngineLocate(exe);
+                string p = Engine.LocateInstall(exe);
                 // A null path means not installed; any exception in the lookup is shown as a
                 // failed probe instead.
                 return "  · " + title + "：" + (p ?? "未安装");
             }
             catch { return "  · " + title + "：探测失败"; }
-        }
-
-        static string EngineLocate(string exeName)
-        {
-            return LocateVia(exeName);
-        }
-
-        static string LocateVia(string exeName)
-        {
-            return Engine.LocateInstall(exeName);
         }
 
         void BuildProgress()
