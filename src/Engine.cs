@@ -549,7 +549,7 @@ namespace MelneRa
         }
 
         // 从卸载注册表中提取安装目录（同时兼容 HKLM 32/64 与 HKCU）
-        static void TryAddRegLocations(RegistryKey hive, string root, string exeName, List<string> out_)
+        static void TryAddRegLocations(RegistryKey hive, string root, string exeName, List<string> candidates)
         {
             // A null hive is accepted, so callers can pass OpenBaseKey results without checking
             // them.
@@ -575,7 +575,7 @@ namespace MelneRa
                                 if (dn.IndexOf(exeName.Replace(".exe", ""), StringComparison.OrdinalIgnoreCase) < 0) continue;
                                 if (exeName == "TorraTo.exe" && dn.IndexOf("教育版", StringComparison.OrdinalIgnoreCase) >= 0) continue;
                                 string loc = string.Concat(s.GetValue("InstallLocation", "")).Trim();
-                                if (!string.IsNullOrEmpty(loc)) out_.Add(loc);
+                                if (!string.IsNullOrEmpty(loc)) candidates.Add(loc);
                             }
                         }
                         catch { }
