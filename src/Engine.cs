@@ -95,16 +95,16 @@ namespace MelneRa
                 int major, minor, build;
                 using (RegistryKey k = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
                 {
-                    object bN = k.GetValue("CurrentBuildNumber") ?? k.GetValue("CurrentBuild");
-                    string buildS = (bN ?? "0").ToString();
+                    object buildValue = k.GetValue("CurrentBuildNumber") ?? k.GetValue("CurrentBuild");
+                    string buildS = (buildValue ?? "0").ToString();
                     string editionId = (k.GetValue("EditionID", "") ?? "").ToString();
                     int.TryParse(buildS, out build);
-                    object om = k.GetValue("CurrentMajorVersionNumber");
-                    object om2 = k.GetValue("CurrentMinorVersionNumber");
-                    if (om != null)
+                    object majorValue = k.GetValue("CurrentMajorVersionNumber");
+                    object minorValue = k.GetValue("CurrentMinorVersionNumber");
+                    if (majorValue != null)
                     {
-                        major = Convert.ToInt32(om);
-                        minor = om2 != null ? Convert.ToInt32(om2) : 0;
+                        major = Convert.ToInt32(majorValue);
+                        minor = minorValue != null ? Convert.ToInt32(minorValue) : 0;
                     }
                     else if (build >= 10240)
                     {
@@ -206,19 +206,19 @@ namespace MelneRa
                 {
                     // CurrentBuildNumber is preferred and CurrentBuild is the fallback. A missing
                     // or non-numeric value leaves build at 0, which fails the check.
-                    object bN = k.GetValue("CurrentBuildNumber") ?? k.GetValue("CurrentBuild");
-                    string buildS = (bN ?? "0").ToString();
+                    object buildValue = k.GetValue("CurrentBuildNumber") ?? k.GetValue("CurrentBuild");
+                    string buildS = (buildValue ?? "0").ToString();
                     string editionId = (k.GetValue("EditionID", "") ?? "").ToString();
                     int.TryParse(buildS, out build);
                     // CurrentMajorVersionNumber is present only from Windows 10 on. Without it,
                     // build 10240 or higher is still taken as 10, and anything older falls back to
                     // Environment.OSVersion.
-                    object om = k.GetValue("CurrentMajorVersionNumber");
-                    object om2 = k.GetValue("CurrentMinorVersionNumber");
-                    if (om != null)
+                    object majorValue = k.GetValue("CurrentMajorVersionNumber");
+                    object minorValue = k.GetValue("CurrentMinorVersionNumber");
+                    if (majorValue != null)
                     {
-                        major = Convert.ToInt32(om);
-                        minor = om2 != null ? Convert.ToInt32(om2) : 0;
+                        major = Convert.ToInt32(majorValue);
+                        minor = minorValue != null ? Convert.ToInt32(minorValue) : 0;
                     }
                     else if (build >= 10240)
                     {
